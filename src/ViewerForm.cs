@@ -85,7 +85,7 @@ namespace ProdDashViewer
             empty.ButtonClicked += () => ShowSettings(true);
             titleBar.TabClicked += SelectConnection;
             titleBar.ControlClicked += ActivateControl;
-            titleBar.MinimizeClicked += () => Native.SystemCommand(Handle, Native.ScMinimize);
+            titleBar.MinimizeClicked += () => Native.SystemCommand(Handle, Native.SC_MINIMIZE);
             titleBar.MaximizeClicked += ToggleMaximized;
             titleBar.CloseClicked += Close;
             titleBar.ExitFullScreenClicked += () => SetFullScreen(false);
@@ -112,7 +112,7 @@ namespace ProdDashViewer
             pillWindow.Owner = this;
             // Has the frame worked out again for the captionless client area.
             Native.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0,
-                Native.SwpNoSize | Native.SwpNoMove | Native.SwpNoZOrder | SwpNoActivate | Native.SwpFrameChanged | SwpNoOwnerZOrder);
+                Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOZORDER | SwpNoActivate | Native.SWP_FRAMECHANGED | SwpNoOwnerZOrder);
             LayOutChrome();
         }
 
@@ -593,7 +593,7 @@ namespace ProdDashViewer
             var point = new Native.POINT { X = cursor.X, Y = cursor.Y };
             // GaRoot maps a child window, such as the page's browser, to its top-level window
             // before comparing.
-            return Native.GetAncestor(Native.WindowFromPoint(point), Native.GaRoot) == Handle;
+            return Native.GetAncestor(Native.WindowFromPoint(point), Native.GA_ROOT) == Handle;
         }
 
         private void UpdatePill()
@@ -663,7 +663,7 @@ namespace ProdDashViewer
         {
             // Maximize has no meaning while the window already fills the screen.
             if (fullScreen) return;
-            Native.SystemCommand(Handle, Native.IsZoomed(Handle) ? Native.ScRestore : Native.ScMaximize);
+            Native.SystemCommand(Handle, Native.IsZoomed(Handle) ? Native.SC_RESTORE : Native.SC_MAXIMIZE);
         }
 
         // An element of the page going full screen takes the window into full screen; that ends with it.
@@ -749,10 +749,10 @@ namespace ProdDashViewer
             // GetMenuState gives uint.MaxValue when the item is missing; any other value means the
             // items were added already, so they are never appended twice when the menu is rebuilt
             // after full screen.
-            if (systemMenu == IntPtr.Zero || Native.GetMenuState(systemMenu, IdBack, Native.MfByCommand) != uint.MaxValue) return;
+            if (systemMenu == IntPtr.Zero || Native.GetMenuState(systemMenu, IdBack, Native.MF_BYCOMMAND) != uint.MaxValue) return;
 
             void Add(uint id, string text) => Native.AppendMenu(systemMenu,
-                (uint)(text is null ? Native.MfSeparator : Native.MfString), (UIntPtr)id, text);
+                (uint)(text is null ? Native.MF_SEPARATOR : Native.MF_STRING), (UIntPtr)id, text);
 
             Add(0, null);
             Add(IdBack, "Back\tAlt+Left");
@@ -770,31 +770,31 @@ namespace ProdDashViewer
         {
             if (systemMenu == IntPtr.Zero) return;
 
-            void Enable(uint id, bool on) => Native.EnableMenuItem(systemMenu, id, (uint)(on ? Native.MfEnabled : Native.MfGrayed));
+            void Enable(uint id, bool on) => Native.EnableMenuItem(systemMenu, id, (uint)(on ? Native.MF_ENABLED : Native.MF_GRAYED));
 
             bool zoomed = Native.IsZoomed(Handle);
             // Restore only makes sense when zoomed; move, size and maximize only when it isn't.
-            Enable(Native.ScRestore, zoomed);
-            Enable(Native.ScMove, !zoomed);
-            Enable(Native.ScSize, !zoomed);
-            Enable(Native.ScMinimize, true);
-            Enable(Native.ScMaximize, !zoomed);
-            Enable(Native.ScClose, true);
+            Enable(Native.SC_RESTORE, zoomed);
+            Enable(Native.SC_MOVE, !zoomed);
+            Enable(Native.SC_SIZE, !zoomed);
+            Enable(Native.SC_MINIMIZE, true);
+            Enable(Native.SC_MAXIMIZE, !zoomed);
+            Enable(Native.SC_CLOSE, true);
             UpdateSystemMenu();
 
-            uint id = Native.TrackPopupMenuEx(systemMenu, Native.TpmReturnCmd | Native.TpmRightButton, at.X, at.Y, Handle, IntPtr.Zero);
+            uint id = Native.TrackPopupMenuEx(systemMenu, Native.TPM_RETURNCMD | Native.TPM_RIGHTBUTTON, at.X, at.Y, Handle, IntPtr.Zero);
             // TpmReturnCmd makes the menu return the choice instead of sending it, so it is posted
             // as WM_SYSCOMMAND to reach the same handling as the real window menu.
-            if (id != 0) Native.PostMessage(Handle, Native.WmSysCommand, (IntPtr)(long)id, IntPtr.Zero);
+            if (id != 0) Native.PostMessage(Handle, Native.WM_SYSCOMMAND, (IntPtr)(long)id, IntPtr.Zero);
         }
 
         private void UpdateSystemMenu()
         {
             var page = Current;
-            Native.EnableMenuItem(systemMenu, IdBack, (uint)(page?.CanGoBack == true ? Native.MfEnabled : Native.MfGrayed));
-            Native.EnableMenuItem(systemMenu, IdForward, (uint)(page?.CanGoForward == true ? Native.MfEnabled : Native.MfGrayed));
-            Native.EnableMenuItem(systemMenu, IdReload, (uint)(page is null ? Native.MfGrayed : Native.MfEnabled));
-            Native.CheckMenuItem(systemMenu, IdFullScreen, (uint)(fullScreen ? Native.MfChecked : Native.MfUnchecked));
+            Native.EnableMenuItem(systemMenu, IdBack, (uint)(page?.CanGoBack == true ? Native.MF_ENABLED : Native.MF_GRAYED));
+            Native.EnableMenuItem(systemMenu, IdForward, (uint)(page?.CanGoForward == true ? Native.MF_ENABLED : Native.MF_GRAYED));
+            Native.EnableMenuItem(systemMenu, IdReload, (uint)(page is null ? Native.MF_GRAYED : Native.MF_ENABLED));
+            Native.CheckMenuItem(systemMenu, IdFullScreen, (uint)(fullScreen ? Native.MF_CHECKED : Native.MF_UNCHECKED));
         }
 
         protected override void WndProc(ref Message m)
@@ -820,7 +820,7 @@ namespace ProdDashViewer
                     finally { restoringFromState = false; }
                     return;
 
-                case Native.WmNcCalcSize:
+                case Native.WM_NCCALCSIZE:
                     // The client area keeps its top where it was, with no caption above it;
                     // when the window's zoomed, the frame hangs off the screen, so the top
                     // moves down by its thickness.
@@ -843,12 +843,12 @@ namespace ProdDashViewer
                     }
                     break;
 
-                case Native.WmNcHitTest:
+                case Native.WM_NCHITTEST:
                     base.WndProc(ref m);
                     // Only client hits on the bar are remapped, so the bar gives caption, buttons
                     // and resize edges while the page keeps client hits; in full screen nothing is
                     // remapped.
-                    if (!fullScreen && (int)m.Result == Native.HtClient)
+                    if (!fullScreen && (int)m.Result == Native.HTCLIENT)
                     {
                         var at = PointToClient(Native.PointFromLParam(m.LParam));
                         if (titleBar.Visible && titleBar.Bounds.Contains(at))
@@ -859,29 +859,29 @@ namespace ProdDashViewer
                 // The maximize button, in our own bar, pressed like the real one: Windows
                 // tracks the highlight and fires on release (WM_NCLBUTTONUP comes straight
                 // to us for the captionless window).
-                case Native.WmNcMouseMove when (int)m.WParam == Native.HtMaxButton:
+                case Native.WM_NCMOUSEMOVE when (int)m.WParam == Native.HTMAXBUTTON:
                     titleBar.SetMaximizeHot(true);
                     // Asks for WM_NCMOUSELEAVE so the highlight is cleared when the pointer leaves
                     // the window.
                     Native.TrackNonClientLeave(Handle);
                     m.Result = IntPtr.Zero;
                     return;
-                case Native.WmNcMouseMove:
+                case Native.WM_NCMOUSEMOVE:
                     titleBar.SetMaximizeHot(false);
                     break;
-                case Native.WmNcMouseLeave:
+                case Native.WM_NCMOUSELEAVE:
                     titleBar.SetMaximizeHot(false);
                     break;
 
-                case Native.WmNcLButtonDown when (int)m.WParam == Native.HtMaxButton:
+                case Native.WM_NCLBUTTONDOWN when (int)m.WParam == Native.HTMAXBUTTON:
                     titleBar.MaximizePressed = true;
                     m.Result = IntPtr.Zero;
                     return;
-                case Native.WmNcLButtonDown:
+                case Native.WM_NCLBUTTONDOWN:
                     // A press on the bar or the frame closes the page's open menus.
                     Current?.CloseMenus();
                     break;
-                case Native.WmNcLButtonUp when (int)m.WParam == Native.HtMaxButton:
+                case Native.WM_NCLBUTTONUP when (int)m.WParam == Native.HTMAXBUTTON:
                     bool armed = titleBar.MaximizePressed;
                     titleBar.MaximizePressed = false;
                     // Fires only when press and release both fell on the button, like a real
@@ -891,14 +891,14 @@ namespace ProdDashViewer
                     return;
                 // Swallowed so a double click on the button doesn't also maximize as a caption
                 // double click would.
-                case Native.WmNcLButtonDblClk when (int)m.WParam == Native.HtMaxButton:
+                case Native.WM_NCLBUTTONDBLCLK when (int)m.WParam == Native.HTMAXBUTTON:
                     m.Result = IntPtr.Zero;
                     return;
 
                 // A right-click on the caption opens the window menu on release; on the
                 // maximize button it does nothing.
-                case Native.WmNcRButtonDown:
-                    if ((int)m.WParam == Native.HtMaxButton || (int)m.WParam == Native.HtCaption)
+                case Native.WM_NCRBUTTONDOWN:
+                    if ((int)m.WParam == Native.HTMAXBUTTON || (int)m.WParam == Native.HTCAPTION)
                     {
                         // The press is swallowed so Windows doesn't open its own menu; the menu
                         // opens on release instead.
@@ -907,15 +907,15 @@ namespace ProdDashViewer
                     }
                     break;
                 case WmNcRButtonUp:
-                    if ((int)m.WParam == Native.HtCaption) ShowWindowMenu(Native.PointFromLParam(m.LParam));
-                    if ((int)m.WParam == Native.HtMaxButton || (int)m.WParam == Native.HtCaption)
+                    if ((int)m.WParam == Native.HTCAPTION) ShowWindowMenu(Native.PointFromLParam(m.LParam));
+                    if ((int)m.WParam == Native.HTMAXBUTTON || (int)m.WParam == Native.HTCAPTION)
                     {
                         m.Result = IntPtr.Zero;
                         return;
                     }
                     break;
 
-                case Native.WmSysCommand:
+                case Native.WM_SYSCOMMAND:
                     // The low four bits of a system command are used by Windows, so they are
                     // masked off; the ids added here are multiples of 0x10 to survive that.
                     switch ((uint)m.WParam.ToInt64() & 0xFFF0)
@@ -930,13 +930,13 @@ namespace ProdDashViewer
                     }
                     break;
 
-                case Native.WmInitMenuPopup:
+                case Native.WM_INITMENUPOPUP:
                     // A nonzero high word of lParam marks the window menu, so the added items are
                     // refreshed only for it and not for other popups.
                     if ((m.LParam.ToInt64() >> 16 & 0xFFFF) != 0) UpdateSystemMenu();
                     break;
 
-                case Native.WmSettingChange:
+                case Native.WM_SETTINGCHANGE:
                     // Only the colour-set change matters here; other setting changes leave the
                     // theme alone.
                     if (m.LParam != IntPtr.Zero && Marshal.PtrToStringUni(m.LParam) == "ImmersiveColorSet") Theme.Refresh();
@@ -957,7 +957,7 @@ namespace ProdDashViewer
         private void BringForward()
         {
             // Show and Activate alone don't restore a minimized window.
-            if (WindowState == FormWindowState.Minimized) Native.ShowWindow(Handle, Native.SwRestore);
+            if (WindowState == FormWindowState.Minimized) Native.ShowWindow(Handle, Native.SW_RESTORE);
             Show();
             Activate();
             // Activate alone may not bring the window above others when another process is in
@@ -1023,7 +1023,7 @@ namespace ProdDashViewer
             awake = want;
             // EsContinuous alone clears the earlier request; with the other flags it holds until
             // cleared.
-            Native.SetThreadExecutionState(want ? Native.EsContinuous | EsSystemRequired | Native.EsDisplayRequired : Native.EsContinuous);
+            Native.SetThreadExecutionState(want ? Native.ES_CONTINUOUS | EsSystemRequired | Native.ES_DISPLAY_REQUIRED : Native.ES_CONTINUOUS);
         }
 
         private void ApplyFrameMode()
@@ -1031,7 +1031,7 @@ namespace ProdDashViewer
             if (!IsHandleCreated) return;
             var shell = Current?.ShellColours;
             // A page's own colours decide the dark frame; without them the app theme does.
-            Native.SetWindowAttribute(Handle, Native.DwmwaUseImmersiveDarkMode, (shell?.Dark ?? Theme.Dark) ? 1 : 0);
+            Native.SetWindowAttribute(Handle, Native.DWMWA_USE_IMMERSIVE_DARK_MODE, (shell?.Dark ?? Theme.Dark) ? 1 : 0);
         }
 
         private void ThemeChanged()
@@ -1063,7 +1063,7 @@ namespace ProdDashViewer
             pointer.Stop();
             pillWindow.HideAlert();
             // Gives back the display and sleep only when this window had asked for them.
-            if (awake) Native.SetThreadExecutionState(Native.EsContinuous);
+            if (awake) Native.SetThreadExecutionState(Native.ES_CONTINUOUS);
         }
     }
 }

@@ -1,0 +1,2 @@
+/* SKELETON */
+int RegisterWindowMessageW(const void *name) { return 0xC000; }
