@@ -1,4 +1,6 @@
-// SKELETON
+// Off Windows only: Mono's Windows Forms has no Control.DeviceDpi, which Theme and ViewerForm read. Mono draws
+// at 96 DPI whatever the screen, so that is what both forms of it give: c.DeviceDpi, and the bare DeviceDpi
+// inside a form through the global using static.
 global using static ProdDashViewer.MonoDpi;
 using System.Windows.Forms;
 
