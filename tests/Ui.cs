@@ -1,4 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -42,6 +47,21 @@ namespace ProdDashViewer.Tests
             if (!done.Task.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("the test didn't finish in time");
         }
 
+        // The program has one viewer for its whole run, which never lets go of the settings' and the
+        // theme's events; the tests make many, so each one closed is taken off them too.
+        public static void Close(ViewerForm form)
+        {
+            form.Close();
+            form.Dispose();
+            foreach (var (owner, name) in new[] { ((object)ViewerSettings.Shared, "ConnectionsChanged"), (ViewerSettings.Shared, "GeneralChanged"), (typeof(Theme), "Changed") })
+            {
+                var instance = owner is Type ? null : owner;
+                var field = (owner as Type ?? owner.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
+                foreach (var handler in ((Delegate)field.GetValue(instance))?.GetInvocationList() ?? new Delegate[0])
+                    if (handler.Target == form) field.SetValue(instance, Delegate.Remove((Delegate)field.GetValue(instance), handler));
+            }
+        }
+
         // Lets the loop run until the condition holds.
         public static async Task Until(Func<bool> condition, int seconds = 15)
         {
@@ -51,6 +71,49 @@ namespace ProdDashViewer.Tests
                 if (DateTime.UtcNow > end) throw new TimeoutException("the condition never held");
                 await Task.Delay(20);
             }
+        }
+    }
+
+    // The ProdDash stand-in (stubs/proddash.py) on a free port of this machine, for as long as the test holds it.
+    internal sealed class ProdDashServer : IDisposable
+    {
+        private readonly Process process;
+
+        public int Port { get; }
+        public string Address => "http://127.0.0.1:" + Port + "/";
+
+        public ProdDashServer(params string[] names) : this(FreePort(), names) { }
+
+        public ProdDashServer(int port, params string[] names)
+        {
+            Port = port;
+            var folder = Path.GetDirectoryName(typeof(ProdDashServer).Assembly.Location);
+            while (!File.Exists(Path.Combine(folder, "stubs", "proddash.py"))) folder = Path.GetDirectoryName(folder);
+            process = Process.Start(new ProcessStartInfo("python3",
+                $"\"{Path.Combine(folder, "stubs", "proddash.py")}\" {Port} {string.Join(" ", names)}") { UseShellExecute = false });
+
+            // Ready once it takes a connection.
+            for (var tries = 0; ; tries++)
+            {
+                try { using (new TcpClient("127.0.0.1", Port)) return; }
+                catch (SocketException) when (tries < 100) { Thread.Sleep(50); }
+            }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill();
+            process.WaitForExit();
+            process.Dispose();
         }
     }
 }
