@@ -25,13 +25,11 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
         {
             // The runtime makes its data folder when it starts.
             if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -40,18 +38,16 @@ namespace Microsoft.Web.WebView2.Core
         Unknown, CertificateCommonNameIsIncorrect, CertificateExpired, ClientCertificateContainsErrors,
         CertificateRevoked, CertificateIsInvalid, ServerUnreachable, Timeout, ErrorHttpInvalidServerResponse,
         ConnectionAborted, ConnectionReset, Disconnected, CannotConnect, HostNameNotResolved, OperationCanceled,
-        RedirectFailed, UnexpectedError, ValidAuthenticationCredentialsRequired, ValidProxyAuthenticationRequired,
     }
 
-    public enum CoreWebView2ContextMenuItemKind { Command, CheckBox, Radio, Separator, Submenu }
+    public enum CoreWebView2ContextMenuItemKind { Command, Separator }
 
-    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited, UtilityProcessExited, SandboxHelperProcessExited, GpuProcessExited, PpapiPluginProcessExited, PpapiBrokerProcessExited, UnknownProcessExited }
+    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
 
     public sealed class CoreWebView2Settings
     {
         public bool AreDevToolsEnabled { get; set; } = true;
         public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
         public bool IsZoomControlEnabled { get; set; } = true;
         public bool IsStatusBarEnabled { get; set; } = true;
     }
@@ -59,27 +55,22 @@ namespace Microsoft.Web.WebView2.Core
     public sealed class CoreWebView2ContextMenuItem
     {
         public string Name { get; set; }
-        public string Label { get; set; }
         public CoreWebView2ContextMenuItemKind Kind { get; set; }
     }
 
     public sealed class CoreWebView2ContextMenuRequestedEventArgs : EventArgs
     {
         public IList<CoreWebView2ContextMenuItem> MenuItems { get; } = new List<CoreWebView2ContextMenuItem>();
-        public bool Handled { get; set; }
     }
 
     public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        public string Source { get; set; }
         public string WebMessageAsJson { get; set; }
     }
 
     public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
         public string Uri { get; set; }
-        public bool IsUserInitiated { get; set; }
-        public ulong NavigationId { get; set; }
         public bool Cancel { get; set; }
     }
 
@@ -88,7 +79,6 @@ namespace Microsoft.Web.WebView2.Core
         public bool IsSuccess { get; set; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; set; }
         public int HttpStatusCode { get; set; }
-        public ulong NavigationId { get; set; }
     }
 
     public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -148,7 +138,7 @@ namespace Microsoft.Web.WebView2.Core
         public Task<string> ExecuteScriptAsync(string script) => Task.FromResult("null");
 
         internal void Receive(string json)
-            => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = Source, WebMessageAsJson = json });
+            => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = json });
 
         // After the control is gone its browser is too, so pending loads report nothing.
         internal void Close() => closed = true;
@@ -160,11 +150,11 @@ namespace Microsoft.Web.WebView2.Core
             // The runtime raises NavigationStarting after Navigate has returned.
             await Task.Yield();
             if (id != latest || closed) return;
-            var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri, NavigationId = id };
+            var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel) return;
 
-            var done = new CoreWebView2NavigationCompletedEventArgs { NavigationId = id };
+            var done = new CoreWebView2NavigationCompletedEventArgs();
             string html = null;
             if (uri.StartsWith("data:"))
             {
