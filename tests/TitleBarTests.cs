@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -83,6 +84,32 @@ namespace ProdDashViewer.Tests
                 Assert.True(new ViewerSettings(file).TitleBarPinned);
             }
             finally { Ui.Close(form); }
+        });
+
+        [Fact]
+        public void AClickOnAPageControlTellsThePage() => Ui.Run(async () =>
+        {
+            using (var server = new ProdDashServer("Alpha"))
+            {
+                StartTests.ClearConnections();
+                Settings.TitleBarPinned = true;
+                Settings.AddOrUpdate(new Connection { Id = "one", Address = server.Address });
+                var form = new ViewerForm();
+                try
+                {
+                    form.Show();
+                    var bar = form.Controls.OfType<TitleBar>().Single();
+                    DashboardPage page = null;
+                    await Ui.Until(() => StartTests.Field<Dictionary<string, DashboardPage>>(form, "pages").TryGetValue("one", out page)
+                        && page.State == DashboardPage.Phase.Loaded);
+
+                    WebBox.Say(page.Web, "{\"type\":\"shell\",\"controls\":[{\"key\":\"view\",\"text\":\"View\"}]}");
+                    // The page's controls stand left of the pin.
+                    Click(bar, bar.Width - Scale(bar, 3 * TitleBar.ButtonWidth + TitleBar.PinWidth + 12), bar.Height / 2);
+                    Assert.Contains(WebBox.Posted(page.Web), m => m.StartsWith("{\"type\":\"activate\",\"key\":\"view\""));
+                }
+                finally { Ui.Close(form); }
+            }
         });
 
         [Fact]
