@@ -251,11 +251,12 @@ namespace ProdDashViewer
         {
             var background = ReadColour(Field(colours, "background"));
             if (background is null) return null;
+            var dark = Field(colours, "dark") is true;
             return new ShellColours
             {
                 Background = background.Value,
-                Text = ReadColour(Field(colours, "text")) ?? (Field(colours, "dark") is true ? Color.White : Color.Black),
-                Dark = Field(colours, "dark") is bool dark && dark
+                Text = ReadColour(Field(colours, "text")) ?? (dark ? Color.White : Color.Black),
+                Dark = dark
             };
         }
 

@@ -46,10 +46,7 @@ namespace ProdDashViewer
             if (!File.Exists(path)) return new Stored();
             try
             {
-                var loaded = new JavaScriptSerializer().Deserialize<Stored>(File.ReadAllText(path)) ?? new Stored();
-                // A file written by hand may leave the list out, or hold entries without an id.
-                loaded.Connections = (loaded.Connections ?? new List<Connection>()).Where(c => c != null && !string.IsNullOrEmpty(c.Id)).ToList();
-                return loaded;
+                return new JavaScriptSerializer().Deserialize<Stored>(File.ReadAllText(path)) ?? new Stored();
             }
             catch (Exception ex)
             {
