@@ -53,15 +53,8 @@ namespace ProdDashViewer
             var core = web.CoreWebView2;
             core.Settings.AreDevToolsEnabled = false;
             core.ContextMenuRequested += (s, a) => SettingsForm.EditingMenuOnly(a.MenuItems);
-            core.NavigationStarting += (s, a) =>
-            {
-                // Only the page's own load stays in this window; web links open outside.
-                if (a.Uri.StartsWith("data:") || a.Uri.StartsWith("about:")) return;
-                a.Cancel = true;
-                if (Uri.TryCreate(a.Uri, UriKind.Absolute, out var uri) &&
-                    (uri.Scheme == "http" || uri.Scheme == "https"))
-                    App.OpenExternally(uri);
-            };
+            // Only the page's own load stays in this window; web links open outside.
+            core.NavigationStarting += SettingsForm.OpenLinksOutside;
             web.NavigateToString(App.ResourceText("help.html"));
         }
 

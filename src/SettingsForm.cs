@@ -74,16 +74,7 @@ namespace ProdDashViewer
             core.Settings.IsStatusBarEnabled = false;
 
             core.WebMessageReceived += OnMessage;
-            core.NavigationStarting += (s, a) =>
-            {
-                // The page's own load through NavigateToString must pass. Every other navigation
-                // is cancelled; http and https links open outside, and other schemes are dropped.
-                if (a.Uri.StartsWith("data:") || a.Uri.StartsWith("about:")) return;
-                a.Cancel = true;
-                if (Uri.TryCreate(a.Uri, UriKind.Absolute, out var uri) &&
-                    (uri.Scheme == "http" || uri.Scheme == "https"))
-                    App.OpenExternally(uri);
-            };
+            core.NavigationStarting += OpenLinksOutside;
             core.ContextMenuRequested += (s, a) => EditingMenuOnly(a.MenuItems);
             core.NavigationCompleted += (s, a) => web.Focus();
             web.NavigateToString(App.ResourceText("settings.html"));
@@ -100,6 +91,17 @@ namespace ProdDashViewer
             // and top edges on screen.
             Location = new Point(Math.Max(screen.Left, Math.Min(x, screen.Right - Width)),
                                  Math.Max(screen.Top, Math.Min(y, screen.Bottom - Height)));
+        }
+
+        internal static void OpenLinksOutside(object sender, CoreWebView2NavigationStartingEventArgs a)
+        {
+            // The page's own load through NavigateToString must pass. Every other navigation
+            // is cancelled; http and https links open outside, and other schemes are dropped.
+            if (a.Uri.StartsWith("data:") || a.Uri.StartsWith("about:")) return;
+            a.Cancel = true;
+            if (Uri.TryCreate(a.Uri, UriKind.Absolute, out var uri) &&
+                (uri.Scheme == "http" || uri.Scheme == "https"))
+                App.OpenExternally(uri);
         }
 
         /// <summary>
