@@ -163,6 +163,8 @@ namespace ProdDashViewer
         {
             if (e.IsSuccess)
             {
+                // A page back by another way than a retry, such as Back after a failed link, keeps its place.
+                retry.Stop();
                 status.Visible = false;
                 web.Visible = true;
                 SetState(Phase.Loaded);

@@ -67,6 +67,24 @@ namespace ProdDashViewer.Tests
         });
 
         [Fact]
+        public void APageBackFromAFailedLinkStaysWhereItIs() => Ui.Run(async () =>
+        {
+            using (var server = new ProdDashServer("Alpha"))
+            using (var form = new Form())
+            using (var page = await Open(form, server.Address))
+            {
+                await Ui.Until(() => page.State == DashboardPage.Phase.Loaded);
+                page.Web.CoreWebView2.Navigate(server.Address + "missing");
+                await Ui.Until(() => page.State == DashboardPage.Phase.Unreachable);
+
+                page.GoBack();
+                await Ui.Until(() => page.State == DashboardPage.Phase.Loaded);
+                // A retry still due would take the page back to its address from the start.
+                Assert.False(StartTests.Field<Timer>(page, "retry").Enabled);
+            }
+        });
+
+        [Fact]
         public void AShellMessageFillsShellAndRaisesShellChanged() => Ui.Run(async () =>
         {
             using (var server = new ProdDashServer("Alpha"))
