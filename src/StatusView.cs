@@ -74,6 +74,14 @@ namespace ProdDashViewer
             Arrange();
         }
 
+        // The button's Visible reads false while this view is hidden, so the column is stacked again
+        // once it shows.
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            if (Visible) Arrange();
+        }
+
         // Stacks the glyph, title, detail and button in a column centred in the view.
         private void Arrange()
         {

@@ -51,12 +51,18 @@ namespace ProdDashViewer.Tests
             using (var form = new Form())
             using (var page = await Open(form, address))
             {
+                // Behind another tab, as ViewerForm keeps a page that isn't shown.
+                page.View.Visible = false;
                 var changes = 0;
                 page.Changed += () => changes++;
                 await Ui.Until(() => page.State == DashboardPage.Phase.Unreachable);
                 Assert.False(page.Web.Visible);
                 Assert.Contains(NetworkProblem.Describe(CoreWebView2WebErrorStatus.CannotConnect, new Uri(address)), StatusText(page));
                 Assert.True(changes > 0);
+                // Worked out while the page was hidden, the column still sits in the middle once it shows.
+                page.View.Visible = true;
+                var status = StartTests.Field<StatusView>(page, "status");
+                Assert.InRange(status.Height - status.Controls[0].Bottom - StartTests.Field<System.Drawing.Rectangle>(status, "glyphBounds").Top, -1, 1);
 
                 using (new ProdDashServer(port, "Alpha"))
                 {
