@@ -186,7 +186,7 @@ namespace ProdDashViewer
         /// <summary>
         /// One client for all probes, so every probe shares the 4-second timeout.
         /// </summary>
-        private static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(4) };
+        private static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(4) };
 
         public enum Answer { ProdDash, SomethingElse, NoAnswer }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -43,6 +44,17 @@ namespace ProdDashViewer.Tests
                 await Ui.Until(() => Sent(web, "probe").Count == 4);
                 Assert.Equal(new[] { "1 empty", "2 invalid", "3 checking", "3 prodDash" }, Probes(web));
                 Assert.Equal("http://127.0.0.1:" + server.Port, Sent(web, "probe")[3]["address"]);
+
+                // An address that only sends the probe on to ProdDash isn't ProdDash itself.
+                var listener = new HttpListener();
+                var port = ProdDashServer.FreePort();
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                _ = listener.GetContextAsync().ContinueWith(t => { t.Result.Response.Redirect(server.Address + "api/modules"); t.Result.Response.Close(); });
+                Say(web, new { type = "probe", address = "127.0.0.1:" + port, request = 4 });
+                await Ui.Until(() => Sent(web, "probe").Count == 6);
+                listener.Close();
+                Assert.Equal("4 other", Probes(web).Last());
             }
         });
 
