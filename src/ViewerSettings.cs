@@ -129,7 +129,15 @@ namespace ProdDashViewer
         public bool KeepDisplayAwake
         {
             get => stored.KeepDisplayAwake;
-            set { stored.KeepDisplayAwake = value; Save(); GeneralChanged?.Invoke(); }
+            set
+            {
+                var was = stored.KeepDisplayAwake;
+                stored.KeepDisplayAwake = value;
+                // A change that couldn't be saved is taken back, so the settings page shows what holds.
+                try { Save(); }
+                catch { stored.KeepDisplayAwake = was; throw; }
+                GeneralChanged?.Invoke();
+            }
         }
 
         public bool TitleBarPinned
