@@ -643,6 +643,9 @@ namespace ProdDashViewer
                 // Back to the place and state from before full screen.
                 Bounds = boundsBeforeFullScreen;
                 WindowState = stateBeforeFullScreen;
+                // Going in passed through Normal before fullScreen was set, and OnResize took that as
+                // the shown state.
+                lastShownState = stateBeforeFullScreen;
                 // Changing the border style recreates the handle, which loses the dark frame
                 // attribute and the added window-menu items, so they are applied again.
                 Theme.ApplyTo(this);
